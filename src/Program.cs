@@ -404,10 +404,11 @@ namespace SyncModel
             /*******检查模型是否存在***********/
             string localModelPath = projectPath + "DataFactory/"+userID+"/" + projectName+"/";
             string outputModelPath = outputPath + projectName + "/model/"+userID+"/" + projectName + "/";
-            // A missing folder or blueprint is only printed; the copy steps still run.
+            // A missing folder or blueprint is printed and nothing is copied.
             if (!Directory.Exists(localModelPath))
             {
                 Console.WriteLine("Error!不存在该模型-{0}", localModelPath);
+                return;
             }
 
             /*******检查模型BP是否存在***********/
@@ -415,6 +416,7 @@ namespace SyncModel
             if (!File.Exists(localBPFile))
             {
                 Console.WriteLine("Error!不存在该模型蓝图-{0}", localBPFile);
+                return;
             }
 
        
