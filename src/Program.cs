@@ -13,6 +13,9 @@ namespace SyncModel
         public const string accessKeyId = "YOUR_ACCESS_KEY_ID";
         public const string accessKeySecret = "YOUR_ACCESS_KEY_SECRET";
         public const string endpoint = "oss-cn-shenzhen.aliyuncs.com";
+        // The bucket's public address (SyncData.json) and the CDN address (obj/mtl), each a setting.
+        static readonly string bucketUrl = Environment.GetEnvironmentVariable("SYNCMODEL_BUCKET_URL") ?? "https://model-bucket.oss.example/";
+        static readonly string cdnUrl = Environment.GetEnvironmentVariable("SYNCMODEL_CDN_URL") ?? "https://models-cdn.example/";
         static OssClient client;
 
 
@@ -72,7 +75,7 @@ namespace SyncModel
 
             // The Ticks query value makes each request URL unique so a cached SyncData.json is not
             // served.
-            string dataTxt = string.Format("https://model-bucket.oss.example/domain/eHome/furniture/syncdata/{0}/SyncData.json?v={1}",projectName, DateTime.Now.Ticks);
+            string dataTxt = string.Format("{2}domain/eHome/furniture/syncdata/{0}/SyncData.json?v={1}",projectName, DateTime.Now.Ticks, bucketUrl);
             string localPath = inputPath+projectName+".json";
             if (!Directory.Exists(inputPath))
             {
@@ -150,6 +153,13 @@ namespace SyncModel
             // allCount is set before filtering, so skipped models still count toward it.
             syncDataResultCollection.allCount = syncData.Count;
 
+            // The client is created before the loop, so the result upload has one even when no
+            // model passes the local checks.
+            if (client == null)
+            {
+                client = new OssClient(endpoint, accessKeyId, accessKeySecret);
+            }
+
             for (int i=0;i<syncData.Count;i++)
             {
                 // Names become path segments and file names, so anything with separators, invalid
@@ -196,13 +206,6 @@ namespace SyncModel
                     Directory.CreateDirectory(outputObjFile);
                 }
 
-                // The client is created lazily on the first model that passes the local checks,
-                // and the result upload later reuses it.
-                if (client == null)
-                {
-                    client = new OssClient(endpoint, accessKeyId, accessKeySecret);
-                }
-
                 ListObjectsRequest request_1 = new ListObjectsRequest("model-bucket");
                 Console.WriteLine("domain/eHome/furniture/simpleObj-Mtl/" + syncData[i].Name + "/");
                 request_1.Prefix = "domain/eHome/furniture/simpleObj-Mtl/" + syncData[i].Name + "/";
@@ -213,7 +216,7 @@ namespace SyncModel
                 request_1.MaxKeys = 100;
                 ObjectListing result_1 = client.ListObjects(request_1);
                 int objNum = 0;
-                string objPath = "https://models-cdn.example/";
+                string objPath = cdnUrl;
                 bool downloadMtlObjFlag = false;
                 foreach (var summary in result_1.ObjectSummaries)
                 {
