@@ -38,9 +38,10 @@ namespace SyncModel.Tests
 
         (int code, string output) Run(string cdnPath, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SyncModel.dll"));
-            args.ToList().ForEach(start.ArgumentList.Add);
+            var start = new ProcessStartInfo("dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "SyncModel.dll")))
+            {
+                RedirectStandardOutput = true
+            };
             start.Environment["OSS_ROOT"] = root + "oss";
             start.Environment["SYNCMODEL_BUCKET_URL"] = $"http://127.0.0.1:{port}/";
             start.Environment["SYNCMODEL_CDN_URL"] = $"http://127.0.0.1:{port}/{cdnPath}";
@@ -57,10 +58,12 @@ namespace SyncModel.Tests
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", root + "oss/model-bucket" })
-                start.ArgumentList.Add(arg);
-            server = Process.Start(start);
+            server = Process.Start(new ProcessStartInfo("python3",
+                new[] { "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", root + "oss/model-bucket" })
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
             server.BeginOutputReadLine();
             server.BeginErrorReadLine();
             for (int i = 0; ; i++)
