@@ -32,7 +32,7 @@ namespace SyncModel
             if (args.Length >= 5)
             {
                 String m_syncMode = args[0];
-                if (m_syncMode.Equals("Static"))
+                if (m_syncMode.Equals("Static") && args.Length >= 6)
                 {
                     inputPath = args[1];
                     outputPath = args[2];
@@ -532,9 +532,9 @@ namespace SyncModel
                 // The 10 second timeout covers getting the response, not the whole body read.
                 httpWebRequest.Timeout = 10000;
                 
-                HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                Stream responseStream = httpWebResponse.GetResponseStream();
-                Stream stream = new FileStream(filename, FileMode.Create);
+                using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using Stream responseStream = httpWebResponse.GetResponseStream();
+                using Stream stream = new FileStream(filename, FileMode.Create);
                 byte[] bArr = new byte[2048];
 
                 // Reads in 2048-byte chunks until Read returns 0, which marks the end of the body.

@@ -145,6 +145,8 @@ namespace SyncModel.Tests
         public void StaticErrorPathsEndAsTheCodeSays()
         {
             StartServer();
+            // Without the status path Static does nothing, and does not crash.
+            Assert.Equal(0, Run("", "Static", root + "input/", root + "output/", root + "project/", "Short").code);
             Assert.Equal(("error/downloadfail -0", null), Static("NoList", null));
             Assert.Equal(("error/formatfail -0", null), Static("BadList", "not json"));
 
