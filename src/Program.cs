@@ -31,8 +31,8 @@ namespace SyncModel
         {
             if (args.Length >= 5)
             {
-                String m_syncMode = args[0];
-                if (m_syncMode.Equals("Static") && args.Length >= 6)
+                String syncMode = args[0];
+                if (syncMode.Equals("Static") && args.Length >= 6)
                 {
                     inputPath = args[1];
                     outputPath = args[2];
@@ -41,7 +41,7 @@ namespace SyncModel
                     statusPath = args[5];
                     SyncStaticModel();
                 }
-                else if (m_syncMode.Equals("Dynamic"))
+                else if (syncMode.Equals("Dynamic"))
                 {
                     userID = args[1];
                     outputPath = args[2];
@@ -75,7 +75,7 @@ namespace SyncModel
 
             // The Ticks query value makes each request URL unique so a cached SyncData.json is not
             // served.
-            string dataTxt = string.Format("{2}domain/eHome/furniture/syncdata/{0}/SyncData.json?v={1}",projectName, DateTime.Now.Ticks, bucketUrl);
+            string dataUrl = string.Format("{2}domain/eHome/furniture/syncdata/{0}/SyncData.json?v={1}",projectName, DateTime.Now.Ticks, bucketUrl);
             string localPath = inputPath+projectName+".json";
             if (!Directory.Exists(inputPath))
             {
@@ -119,7 +119,7 @@ namespace SyncModel
             File.WriteAllText(statusPath, statusJson);
 
             /*******下载SyncData.json***********/
-            bool result = DownloadFile(dataTxt, localPath);
+            bool result = DownloadFile(dataUrl, localPath);
             if(!result)
             {
                 m_statusCheck.state = "error";
@@ -206,19 +206,19 @@ namespace SyncModel
                     Directory.CreateDirectory(outputObjFile);
                 }
 
-                ListObjectsRequest request_1 = new ListObjectsRequest("model-bucket");
+                ListObjectsRequest listRequest = new ListObjectsRequest("model-bucket");
                 Console.WriteLine("domain/eHome/furniture/simpleObj-Mtl/" + syncData[i].Name + "/");
-                request_1.Prefix = "domain/eHome/furniture/simpleObj-Mtl/" + syncData[i].Name + "/";
+                listRequest.Prefix = "domain/eHome/furniture/simpleObj-Mtl/" + syncData[i].Name + "/";
 
-                request_1.Marker = "";
+                listRequest.Marker = "";
                 // Only the first listing page is read, so at most 100 objects per model are
                 // fetched.
-                request_1.MaxKeys = 100;
-                ObjectListing result_1 = client.ListObjects(request_1);
+                listRequest.MaxKeys = 100;
+                ObjectListing listing = client.ListObjects(listRequest);
                 int objNum = 0;
                 string objPath = cdnUrl;
                 bool downloadMtlObjFlag = false;
-                foreach (var summary in result_1.ObjectSummaries)
+                foreach (var summary in listing.ObjectSummaries)
                 {
                     /*******下载官方Obj和mtl**********/
                     objNum++;
@@ -319,19 +319,19 @@ namespace SyncModel
             // empty one.
             if (syncLibrary.Data.Count > 0)
             {
-                string json_library = JsonConvert.SerializeObject(syncLibrary);
-                File.WriteAllText(strLibraryPath, json_library);
+                string libraryJson = JsonConvert.SerializeObject(syncLibrary);
+                File.WriteAllText(strLibraryPath, libraryJson);
             }
             
 
             /*******上传结果*********/
-            bool a = false;
+            bool uploaded = false;
             int uploadCount = 0;
             string uploadPath = outputPath + projectName + "/result.json";
             String uploadFileName = "domain/eHome/furniture/syncdata/"+ projectName+"/result.json";
             // Up to three attempts with 200 ms pauses; any of 200, 201 or 202 ends the loop as
             // success.
-            while (uploadCount < 3 && a == false)
+            while (uploadCount < 3 && uploaded == false)
             {
                 uploadCount++;
                 try
@@ -340,19 +340,19 @@ namespace SyncModel
                     // from its start.
                     using (var fileStream = File.Open(uploadPath, FileMode.Open))
                     {
-                        var putObjectRequest_1 = new PutObjectRequest("model-bucket", uploadFileName, fileStream);
-                        var result_ = client.PutObject(putObjectRequest_1);
-                        if (result_.HttpStatusCode == HttpStatusCode.Created || result_.HttpStatusCode == HttpStatusCode.OK || result_.HttpStatusCode == HttpStatusCode.Accepted)
+                        var putObjectRequest = new PutObjectRequest("model-bucket", uploadFileName, fileStream);
+                        var putResult = client.PutObject(putObjectRequest);
+                        if (putResult.HttpStatusCode == HttpStatusCode.Created || putResult.HttpStatusCode == HttpStatusCode.OK || putResult.HttpStatusCode == HttpStatusCode.Accepted)
                         {
 
                             Console.WriteLine("阿里云上传: 成功");
-                            a = true;
+                            uploaded = true;
                         }
                         else
                         {
                             Console.WriteLine("阿里云上传:失败uploadfail -1");
                             Thread.Sleep(200);
-                            a = false;
+                            uploaded = false;
                         }
                     }
                 }
@@ -360,13 +360,13 @@ namespace SyncModel
                 {
                     Console.WriteLine("阿里云上传:失败uploadfail -2:"+ex.ToString());
                     Thread.Sleep(200);
-                    a = false;
+                    uploaded = false;
                 }
             }
 
             // After the third failed attempt the run ends in "error" with code "uploadfail -3",
             // although result.json and the catalogue are already saved locally.
-            if (!a)
+            if (!uploaded)
             {
                 m_statusCheck.state = "error";
                 m_statusCheck.msg = "uploadfail -3";
@@ -478,7 +478,7 @@ namespace SyncModel
 
                     else
                     {
-                        string srcfileName = Path.Combine(destfolderdir, Path.GetFileName(file));
+                        string destFileName = Path.Combine(destfolderdir, Path.GetFileName(file));
 
                         if (!Directory.Exists(destfolderdir))
                         {
@@ -486,12 +486,12 @@ namespace SyncModel
                         }
 
 
-                        if (File.Exists(srcfileName))
+                        if (File.Exists(destFileName))
                         {
-                            File.Delete(srcfileName);
+                            File.Delete(destFileName);
                         }
 
-                        File.Copy(file, srcfileName);
+                        File.Copy(file, destFileName);
                     }
                 }
 
