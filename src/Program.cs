@@ -216,7 +216,6 @@ namespace SyncModel
                 listRequest.MaxKeys = 100;
                 ObjectListing listing = client.ListObjects(listRequest);
                 int objNum = 0;
-                string objPath = cdnUrl;
                 bool downloadMtlObjFlag = false;
                 foreach (var summary in listing.ObjectSummaries)
                 {
@@ -233,7 +232,7 @@ namespace SyncModel
                     }
                     // A bad file name or a failed download stops the loop for this model; files
                     // already downloaded stay in objmtl.
-                    if(!IsPlainName(fileName) || !DownloadFile(objPath+summary.Key+ "?m=" + DateTime.Now.Ticks, outputObjFile +fileName))
+                    if(!IsPlainName(fileName) || !DownloadFile(cdnUrl+summary.Key+ "?m=" + DateTime.Now.Ticks, outputObjFile +fileName))
                     {
                         downloadMtlObjFlag = true;
                         break;
@@ -538,11 +537,11 @@ namespace SyncModel
                 byte[] bArr = new byte[2048];
 
                 // Reads in 2048-byte chunks until Read returns 0, which marks the end of the body.
-                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                int size = responseStream.Read(bArr, 0, bArr.Length);
                 while (size > 0)
                 {
                     stream.Write(bArr, 0, size);
-                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                    size = responseStream.Read(bArr, 0, bArr.Length);
                 }
                 stream.Close();
                 responseStream.Close();
