@@ -543,9 +543,6 @@ namespace SyncModel
                     stream.Write(bArr, 0, size);
                     size = responseStream.Read(bArr, 0, bArr.Length);
                 }
-                stream.Close();
-                responseStream.Close();
-                httpWebResponse.Close();
                 httpWebRequest.Abort();
                 return true;
 
